@@ -25,6 +25,7 @@ internal static class CanonCameraHelper
     private static bool _softwareCapture;
     private static bool _sdkLoaded;
     private static bool _running = true;
+    private static volatile bool _inputEnded;
     private static bool _live;
     private sealed class StudioTransfer
     {
@@ -76,8 +77,8 @@ internal static class CanonCameraHelper
         Directory.CreateDirectory(TempRoot);
         Console.OutputEncoding = System.Text.Encoding.UTF8;
         // Stdin is read on a worker thread so the main STA thread stays free to pump messages. End
-        // of input stops the main loop the same way a shutdown command does.
-        _ = Task.Run(() => { string? line; while ((line = Console.ReadLine()) != null) Commands.Enqueue(line); _running = false; });
+        // of input stops the main loop once the lines before it are handled, as a shutdown command does.
+        _ = Task.Run(() => { string? line; while ((line = Console.ReadLine()) != null) Commands.Enqueue(line); _inputEnded = true; });
         try
         {
             Console.Error.WriteLine("Canon SDK: initializing");
@@ -86,7 +87,7 @@ internal static class CanonCameraHelper
             Console.Error.WriteLine("Canon SDK: ready");
             // The loop handles at most one command per pass and pumps window messages every pass.
             // Without the pump, EDSDK object events never reach HandleObjectEvent.
-            while (_running)
+            while (_running && !(_inputEnded && Commands.IsEmpty))
             {
                 if (Commands.TryDequeue(out var line)) Process(line);
                 PumpMessages();
