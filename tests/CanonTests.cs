@@ -34,6 +34,7 @@ public class CanonTests
     {
         using var canon = Start();
         canon.Ok(new { command = "settings-set", camera = Camera, imageQuality = "raw" });
+        canon.Ok(new { command = "studio-start", camera = Camera, captureFormat = "jpeg-raw" });
         foreach (var autoFocus in new[] { true, false })
         {
             var photo = canon.Ok(new { command = "capture", camera = Camera, autoFocus, pauseLiveView = true });

@@ -57,6 +57,17 @@ public class NikonTests
     }
 
     [Fact]
+    public void ACaptureThatTheBusyCameraRefusesStillLeavesItsButtonShotsComing()
+    {
+        using var nikon = Start(("busy", ""));
+        Assert.Equal("Camera is busy", nikon.Error(new { command = "capture", camera = Camera }));
+        Assert.Equal(nikon.Jpeg, Bytes(nikon.Ok(new { command = "capture", camera = Camera }), "path"));
+        nikon.Ok(new { command = "external-photo", enabled = true });
+        nikon.Press();
+        Assert.Equal(nikon.Jpeg, Bytes(nikon.Poll(new { command = "external-photo", enabled = true }, "path"), "path"));
+    }
+
+    [Fact]
     public void StudioTetheringQueuesEachRawJpegPairUntilAcknowledged()
     {
         using var nikon = Start();

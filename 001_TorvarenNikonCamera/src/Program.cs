@@ -37,6 +37,11 @@ internal static class Program
     /// and the external JPEG path.
     /// </summary>
     private static volatile bool _studioEnabled;
+    /// <summary>
+    /// Advanced by StudioStop, so a file that was still being written when its session stopped is
+    /// not queued into a later one.
+    /// </summary>
+    private static volatile int _studioSession;
     private static string? _studioError;
     private static byte[]? _externalJpeg;
 
@@ -54,6 +59,7 @@ internal static class Program
     /// </summary>
     private static readonly ImageReadyDelegate ExternalHandler = (_, image) =>
     {
+        var session = _studioSession;
         if (_studioEnabled && (image.Type is NikonImageType.Raw or NikonImageType.Jpeg))
         {
             try
@@ -64,12 +70,14 @@ internal static class Program
                 if ((_studioFormat == "jpeg" && raw) || (_studioFormat == "raw" && !raw)) return;
                 var path = TempPath("studio", raw ? ".nef" : ".jpg");
                 File.WriteAllBytes(path, image.Buffer);
+                var stale = false;
                 lock (ExternalLock)
                 {
                     // The name is built from the image number padded to six digits, so number 42
                     // gives DSC_000042.NEF or DSC_000042.JPG.
                     var filename = $"DSC_{image.Number:D6}{(raw ? ".NEF" : ".JPG")}";
-                    if (_studioFormat == "jpeg-raw")
+                    if (session != _studioSession) stale = true;
+                    else if (_studioFormat == "jpeg-raw")
                     {
                         // Either half of a pair can arrive first. The RAW half sets Path and
                         // Filename, and the JPEG half sets CompanionPath.
@@ -87,6 +95,7 @@ internal static class Program
                     }
                     else StudioPhotos.Enqueue(new() { Path = path, Filename = filename });
                 }
+                if (stale) try { File.Delete(path); } catch { }
             }
             catch (Exception error) { lock (ExternalLock) _studioError = $"Nikon RAW transfer failed: {error.Message}"; }
             // In studio mode every Raw or Jpeg image ends here, so it never also fills
@@ -225,11 +234,13 @@ internal static class Program
             throw new InvalidOperationException("Selected Nikon camera was not found");
         }
         _cameraId = id;
-        if (configureJpeg) { SetJpegLargeFine(); _jpegConfigured = true; }
         // The handler is attached only on a fresh connect. Reconnecting to the same id returns
         // early, so the handler is never attached twice.
         _device.ImageReady += ExternalHandler;
         SetSaveMediaToSdram();
+        // Last, so a camera that refuses the JPEG setup keeps the handler, and the next connect
+        // retries the setup.
+        if (configureJpeg) { SetJpegLargeFine(); _jpegConfigured = true; }
     }
 
     private static void SetJpegLargeFine()
@@ -355,6 +366,7 @@ internal static class Program
         lock (ExternalLock)
         {
             _studioEnabled = false;
+            _studioSession++;
             paths = StudioPairs.Values.SelectMany(pair => new[] { pair.Path, pair.CompanionPath }).Where(path => path.Length > 0).ToList();
             StudioPairs.Clear();
         }

@@ -323,10 +323,11 @@ internal static class CanonCameraHelper
     }
     private static string ExposureCompensationLabel(uint value)
     {
-        // The low byte is read as a signed count of eighth stops. For example 0x18 (24) gives 24/8
-        // = +3 EV, and 0xF8 (-8) gives -1 EV.
+        // The low byte is read as a signed count of eighth stops, where 3 and 5 eighths stand for
+        // one and two thirds. For example 0x18 (24) gives +3 EV, 0x0B (11) gives +1.33 EV, and
+        // 0xF8 (-8) gives -1 EV.
         var steps = (sbyte)(byte)value;
-        var ev = steps / 8.0;
+        var ev = steps / 8 + (steps % 8) switch { 3 => 1 / 3.0, 5 => 2 / 3.0, -3 => -1 / 3.0, -5 => -2 / 3.0, var eighths => eighths / 8.0 };
         return ev == 0 ? "0 EV" : $"{(ev > 0 ? "+" : "")}{ev:0.##} EV";
     }
     private static string MeteringLabel(uint value) => value switch { 1 => "Spot", 3 => "Evaluative", 4 => "Partial", 5 => "Center-weighted", _ => $"Mode {value}" };
@@ -443,10 +444,11 @@ internal static class CanonCameraHelper
         Connect(id, configureJpeg: true);
         var liveWasRunning = pauseLiveView && _live;
         var path = "";
-        // Setting this flag sends the next JPEG to this call; external-photo delivery is switched
-        // off so the shot cannot be handed to that path.
+        // Setting this flag sends the next JPEG to this call; external-photo delivery and studio
+        // mode are switched off so the shot cannot be handed to those paths.
         _softwareCapture = true;
         _externalEnabled = false; ClearExternalPhoto();
+        _studioEnabled = false;
         // The event is reset before the shutter fires so a signal left over from an earlier
         // capture cannot end the wait early.
         Captured.Reset();
@@ -610,7 +612,7 @@ internal static class CanonCameraHelper
                 Captured.Set();
             }
             else if (_externalEnabled && string.IsNullOrEmpty(_externalPath)) _externalPath = path;
-            else File.Delete(path);
+            else { EDSDKLib.EDSDK.EdsRelease(stream); stream = IntPtr.Zero; File.Delete(path); }
         }
         catch (Exception ex) { if (_studioEnabled) _studioError = "Canon RAW transfer failed: " + ex.Message; Captured.Set(); }
         finally { if (stream != IntPtr.Zero) EDSDKLib.EDSDK.EdsRelease(stream); EDSDKLib.EDSDK.EdsRelease(item); }

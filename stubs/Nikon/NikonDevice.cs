@@ -34,6 +34,9 @@ public sealed class NikonDevice(uint id, string name, string folder)
 
     public void SetEnum(eNkMAIDCapability capability, NikonEnum value)
     {
+        // A file named "busy" beside the module is a camera that is busy once: the next write fails and deletes it.
+        var busy = Path.Combine(folder, "busy");
+        if (File.Exists(busy)) { File.Delete(busy); throw new InvalidOperationException("Camera is busy"); }
         var values = GetEnum(capability);
         if (value.Index < 0 || value.Index >= values.Length) throw new ArgumentOutOfRangeException(nameof(value));
         _enums[capability].Index = value.Index;
