@@ -34,13 +34,14 @@ public class CanonTests
     {
         using var canon = Start();
         canon.Ok(new { command = "settings-set", camera = Camera, imageQuality = "raw" });
-        canon.Ok(new { command = "studio-start", camera = Camera, captureFormat = "jpeg-raw" });
         foreach (var autoFocus in new[] { true, false })
         {
             var photo = canon.Ok(new { command = "capture", camera = Camera, autoFocus, pauseLiveView = true });
             Assert.Equal(canon.Jpeg, Bytes(photo, "path"));
             Assert.Equal(Path.GetFileName(photo.GetProperty("path").GetString()), photo.GetProperty("filename").GetString());
         }
+        canon.Ok(new { command = "studio-start", camera = Camera, captureFormat = "jpeg-raw" });
+        Assert.Equal(canon.Jpeg, Bytes(canon.Ok(new { command = "capture", camera = Camera }), "path"));
         Assert.Equal("jpeg", Read(canon.Ok(new { command = "settings-get", camera = Camera }), "imageQuality"));
     }
 
