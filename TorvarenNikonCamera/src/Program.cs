@@ -176,7 +176,7 @@ internal static class Program
                 for (uint index = 0; index < manager.DeviceCount; index++)
                 {
                     var device = manager.GetDeviceByIndex(index);
-                    cameras.Add(new { id = $"{CameraId(module, device.Id)}", serial = "", model = string.IsNullOrWhiteSpace(device.Name) ? "Nikon Camera" : device.Name });
+                    cameras.Add(new { id = CameraId(module, device.Id), serial = "", model = string.IsNullOrWhiteSpace(device.Name) ? "Nikon Camera" : device.Name });
                 }
             }
             catch { }
@@ -250,13 +250,13 @@ internal static class Program
         // as an error.
         SetPreferredEnum(eNkMAIDCapability.kNkMAIDCapability_QualityModeNew,
             value => value is uint quality
-                ? (5u is { } jpegFine && quality == jpegFine)
+                ? quality == 5u
                 : (value?.ToString()?.Contains("JPEG", StringComparison.OrdinalIgnoreCase) == true
                    && value.ToString()!.Contains("Fine", StringComparison.OrdinalIgnoreCase)
                    && !value.ToString()!.Contains("RAW", StringComparison.OrdinalIgnoreCase)));
         SetPreferredEnum(eNkMAIDCapability.kNkMAIDCapability_ImageSize,
             value => value is uint size
-                ? (0u is { } large && size == large)
+                ? size == 0u
                 : value?.ToString()?.Contains("Large", StringComparison.OrdinalIgnoreCase) == true);
     }
 
@@ -275,12 +275,12 @@ internal static class Program
         var configured = false;
         // Numeric quality codes used here: jpeg maps to 5, raw to 3 and jpeg-raw to 0. Label
         // matching is the fallback for cameras that report text.
-        var wanted = (NikonPreviewQuality)(format == "jpeg" ? 5 : format == "raw" ? 3 : 0);
+        var wanted = format == "jpeg" ? 5u : format == "raw" ? 3u : 0u;
         for (var quality = 0; quality < qualities.Length; quality++)
         {
             var value = qualities[quality];
             var label = value?.ToString() ?? "";
-            var matched = value is uint number && number == (uint)wanted ||
+            var matched = value is uint number && number == wanted ||
                 (format == "jpeg" && label.Contains("JPEG", StringComparison.OrdinalIgnoreCase) && label.Contains("Fine", StringComparison.OrdinalIgnoreCase) && !label.Contains("RAW", StringComparison.OrdinalIgnoreCase)) ||
                 (format == "raw" && label.Contains("RAW", StringComparison.OrdinalIgnoreCase) && !label.Contains("JPEG", StringComparison.OrdinalIgnoreCase)) ||
                 (format == "jpeg-raw" && label.Contains("RAW", StringComparison.OrdinalIgnoreCase) && label.Contains("JPEG", StringComparison.OrdinalIgnoreCase) && label.Contains("Fine", StringComparison.OrdinalIgnoreCase));

@@ -77,9 +77,6 @@ public sealed record NikonLiveViewImage(byte[] JpegBuffer);
 
 public enum NikonImageType { Jpeg, Raw }
 
-/// <summary>Program casts its quality codes to this type; the stand-in names none of them.</summary>
-public enum NikonPreviewQuality { }
-
 public enum eNkMAIDCapability
 {
     kNkMAIDCapability_ShutterSpeed,
