@@ -244,8 +244,7 @@ internal static class CanonCameraHelper
         // A failure is thrown only when every key read fails, which points to a dead session.
         // Single properties that a given model does not support just come back as 0.
         if (tvError != 0 && avError != 0 && isoError != 0 && batteryError != 0 && !modeKnown && qualityError != 0) Check(qualityError, "read Canon camera settings");
-        const uint kelvinProperty = 0x00000107;
-        var kelvinSupported = EDSDKLib.EDSDK.EdsGetPropertyData(_camera, kelvinProperty, 0, out kelvin) == 0;
+        var kelvinSupported = EDSDKLib.EDSDK.EdsGetPropertyData(_camera, PropColorTemperature, 0, out kelvin) == 0;
         Write(new Dictionary<string, object?>
         {
             ["ok"] = true,
@@ -260,9 +259,9 @@ internal static class CanonCameraHelper
             ["meteringMode"] = metering,
             ["whiteBalance"] = whiteBalance,
             ["imageQuality"] = QualityFormat(quality),
-            ["exposureCompensationOptions"] = PropertyOptions(PropExposureCompensation, v => ExposureCompensationLabel(v)),
-            ["meteringModeOptions"] = PropertyOptions(PropMeteringMode, v => MeteringLabel(v)),
-            ["whiteBalanceOptions"] = PropertyOptions(PropWhiteBalance, v => WhiteBalanceLabel(v)),
+            ["exposureCompensationOptions"] = PropertyOptions(PropExposureCompensation, ExposureCompensationLabel),
+            ["meteringModeOptions"] = PropertyOptions(PropMeteringMode, MeteringLabel),
+            ["whiteBalanceOptions"] = PropertyOptions(PropWhiteBalance, WhiteBalanceLabel),
             ["imageQualityOptions"] = ImageQualityOptions(),
             ["shutterOptions"] = PropertyOptions(PropTv, true),
             ["apertureOptions"] = PropertyOptions(PropAv, false),
@@ -278,25 +277,24 @@ internal static class CanonCameraHelper
         if (input.ContainsKey("exposureCompensation")) SetSupportedProperty(PropExposureCompensation, UIntValue(input, "exposureCompensation"), "set Canon exposure compensation");
         if (input.ContainsKey("meteringMode")) SetSupportedProperty(PropMeteringMode, UIntValue(input, "meteringMode"), "set Canon metering mode");
         if (input.ContainsKey("whiteBalance")) SetSupportedProperty(PropWhiteBalance, UIntValue(input, "whiteBalance"), "set Canon white balance");
-        if (input.ContainsKey("imageQuality")) SetImageQuality(Value(input, "imageQuality")!);
+        if (input.ContainsKey("imageQuality")) SetImageQuality(Value(input, "imageQuality"));
         if (input.ContainsKey("kelvin"))
         {
             // The requested value is clamped to 2500–10000 K; for example 12000 becomes 10000.
             // White balance is switched to colour-temperature mode first so the Kelvin value takes
             // effect.
             var kelvin = Math.Max(2500, Math.Min(10000, UIntValue(input, "kelvin")));
-            Check(EDSDKLib.EDSDK.EdsSetPropertyData(_camera, 0x00000106, 0, sizeof(uint), WhiteBalanceColorTemperature), "set Canon white balance mode");
-            Check(EDSDKLib.EDSDK.EdsSetPropertyData(_camera, 0x00000107, 0, sizeof(uint), kelvin), "set Canon color temperature");
+            Check(EDSDKLib.EDSDK.EdsSetPropertyData(_camera, PropWhiteBalance, 0, sizeof(uint), WhiteBalanceColorTemperature), "set Canon white balance mode");
+            Check(EDSDKLib.EDSDK.EdsSetPropertyData(_camera, PropColorTemperature, 0, sizeof(uint), kelvin), "set Canon color temperature");
         }
         // The reply is the full settings read-back, so the caller sees what the camera actually
         // accepted.
-        CameraSettings(Value(input, "camera")!);
+        CameraSettings(Value(input, "camera"));
     }
     private static List<object?> PropertyOptions(uint property, bool shutter, bool iso = false)
     {
         var options = new List<object?>();
-        var values = new EDSDKLib.EDSDK.EdsPropertyDesc();
-        if (EDSDKLib.EDSDK.EdsGetPropertyDesc(_camera, property, out values) != 0) return options;
+        if (EDSDKLib.EDSDK.EdsGetPropertyDesc(_camera, property, out var values) != 0) return options;
         for (var i = 0; i < values.NumElements; i++)
         {
             var value = (uint)values.PropDesc[i];
@@ -307,8 +305,7 @@ internal static class CanonCameraHelper
     private static List<object?> PropertyOptions(uint property, Func<uint, string> label)
     {
         var options = new List<object?>();
-        var values = new EDSDKLib.EDSDK.EdsPropertyDesc();
-        if (EDSDKLib.EDSDK.EdsGetPropertyDesc(_camera, property, out values) != 0) return options;
+        if (EDSDKLib.EDSDK.EdsGetPropertyDesc(_camera, property, out var values) != 0) return options;
         for (var i = 0; i < values.NumElements; i++)
         {
             var value = (uint)values.PropDesc[i];
@@ -346,8 +343,7 @@ internal static class CanonCameraHelper
     private static List<object?> ImageQualityOptions()
     {
         var options = new List<object?>();
-        var values = new EDSDKLib.EDSDK.EdsPropertyDesc();
-        if (EDSDKLib.EDSDK.EdsGetPropertyDesc(_camera, 0x00000100, out values) != 0) return options;
+        if (EDSDKLib.EDSDK.EdsGetPropertyDesc(_camera, 0x00000100, out var values) != 0) return options;
         var seen = new HashSet<string>();
         for (var i = 0; i < values.NumElements; i++)
         {
